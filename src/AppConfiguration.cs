@@ -114,6 +114,12 @@ namespace Westwind.WebConnection
 
         public bool UseWebSockets { get; set; }
 
+        /// <summary>
+        /// If true ActivationContextModule activates webconnection.manifest from the bin folder
+        /// as the process default activation context.
+        /// </summary>
+        public bool UseCustomManifestLoading { get; set; }
+
         
         private string FixTildePath(string path)
         {

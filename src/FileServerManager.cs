@@ -7,7 +7,7 @@ namespace Westwind.WebConnection
     /// Every member is a placeholder: loading always reports success, lookups always return null
     /// and unloading always returns false.
     /// </summary>
-    public class FileServerManager : IDisposable
+    public class FileServerManager : IDisposable, IServerManager
     {
         private int _ServerCount;
         /// <summary>

@@ -1188,8 +1188,8 @@ tr {{ border-bottom: 1px solid silver; }}
             if (output.Length > HttpHeaderPos)
             {
                 byte[] res = new byte[513];
-                output.Read(res, 0, output.Length < 512 ? (int) output.Length : 512);
-                string EntityBody = Encoding.Default.GetString(res, 0, res.Length);
+                int read = output.Read(res, 0, output.Length < 512 ? (int) output.Length : 512);
+                string EntityBody = Encoding.Default.GetString(res, 0, read);
 
                 if (EntityBody.StartsWith("WC_TRANSMITFILE"))
                 {
@@ -1255,6 +1255,12 @@ tr {{ border-bottom: 1px solid silver; }}
                 return;
 
             string html = DefaultPageTemplate;
+
+            // a text set in the webConnectionErrorPages section replaces the message
+            string pageText = string.IsNullOrEmpty(ExternalFile) ? null :
+                typeof(AppErrorMessagePages).GetProperty(ExternalFile)?.GetValue(App.ErrorMessagePages) as string;
+            if (!string.IsNullOrEmpty(pageText))
+                Message = pageText;
 
             Response.Expires = 0;
             Response.Write(string.Format(html, Header, Message,
@@ -1954,7 +1960,7 @@ tr {{ border-bottom: 1px solid silver; }}
             {
                 if (path.Contains("livereload.wc"))
                 {
-                    LiveReloadWebSocketHandler.CreateSocket(Context);
+                    LiveReloadWebSocketHandlerFactory.CreateSocket(Context);
                     return true;
                 }
 

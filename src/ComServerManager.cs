@@ -9,7 +9,7 @@ namespace Westwind.WebConnection
 	/// a server and keep track of the server and fire the methods of
 	/// this server.
 	/// </summary>
-	public class ServerManager: IDisposable, IServerManager
+	public class ComServerManager: IDisposable, IServerManager
 	{
 		/// <summary>
 		/// Number of Com servers to create
@@ -82,8 +82,11 @@ namespace Westwind.WebConnection
 	   /// <summary>
 		/// Constructor.
 		/// </summary>
-		public ServerManager()
+		public ComServerManager()
 		{
+			ServerCount = App.Configuration.ServerCount;
+			ServerProgId = App.Configuration.ComServerProgId;
+			Timeout = App.Configuration.Timeout;
 		}
 
 		/// <summary>
@@ -183,7 +186,7 @@ namespace Westwind.WebConnection
 				// SyncLock is static, so the Active/Busy check and BeginRequest run under one lock
 				// shared by every manager and request thread.
 				lock (SyncLock) {
-					if (server.Active && !server.Busy) {
+					if (server != null && server.Active && !server.Busy) {
 						server.BeginRequest(handler);
 						LastServerId = x;
 						return server;
@@ -215,6 +218,15 @@ namespace Westwind.WebConnection
 		}
 
   
+
+		/// <summary>
+		/// A copy of the loaded instances (unloaded slots are null) for listing.
+		/// </summary>
+		public List<ComServerInstance> GetServerListSafe()
+		{
+			lock (SyncLock)
+				return Servers.Values.ToList();
+		}
 
 		/// <summary>
 		/// Unloads all servers that are currently running.
