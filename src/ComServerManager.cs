@@ -35,7 +35,7 @@ namespace Westwind.WebConnection
 
 		/// <summary>
 		/// Timeout value for the server application polling
-		/// in Milliseconds
+		/// in seconds
 		/// </summary>   
 		public int Timeout
 		{
