@@ -32,7 +32,7 @@ test)
         curl -s -o /dev/null -w '%{http_code}' http://127.0.0.1:8080/ModuleTest.wc | grep -q 200 && break
         sleep 1
     done
-    dotnet test tests/WebConnectionModule.Tests.csproj -nologo --no-build $TEST_ARGS
+    dotnet test tests/WebConnectionModule.Tests.csproj -nologo --no-build
     ;;
 *)
     echo "usage: ./run.sh start|test"; exit 2

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Xml;
@@ -30,9 +31,15 @@ namespace Westwind.Tools
             return doc;
         }
 
+        /// <summary>
+        /// The public read/write properties of a type that the section can hold.
+        /// </summary>
         private PropertyInfo[] GetSettings()
         {
-            return GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance);
+            return GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(prop => prop.CanWrite && (prop.PropertyType == typeof(string) || prop.PropertyType == typeof(int) ||
+                                                 prop.PropertyType == typeof(bool) || prop.PropertyType.IsEnum))
+                .ToArray();
         }
 
         /// <summary>
@@ -57,7 +64,7 @@ namespace Westwind.Tools
             foreach (var prop in GetSettings())
             {
                 var node = section.SelectSingleNode("add[@key='" + prop.Name + "']") as XmlElement;
-                if (node == null || !prop.CanWrite)
+                if (node == null)
                     continue;
 
                 string value = node.GetAttribute("value");
@@ -92,10 +99,6 @@ namespace Westwind.Tools
 
             foreach (var prop in GetSettings())
             {
-                Type type = prop.PropertyType;
-                if (!prop.CanWrite || !(type == typeof(string) || type == typeof(int) || type == typeof(bool) || type.IsEnum))
-                    continue;
-
                 var node = section.SelectSingleNode("add[@key='" + prop.Name + "']") as XmlElement;
                 if (node == null)
                 {

@@ -95,14 +95,17 @@ namespace Westwind.WebConnection.Tests
             File.Replace(WebConfig + ".new", WebConfig, null);
         }
 
-        public static Dictionary<string, object> StatusJson()
+        /// <summary>
+        /// ShowStatusJson.wc's answer, or the one given, parsed.
+        /// </summary>
+        public static Dictionary<string, object> StatusJson(string body = null)
         {
-            return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Get("ShowStatusJson.wc", "admin"));
+            return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(body ?? Get("ShowStatusJson.wc", "admin"));
         }
 
-        public static string ConfigurationJson()
+        public static string ConfigurationJson(string body = null)
         {
-            return new JavaScriptSerializer().Serialize(StatusJson()["Configuration"]);
+            return new JavaScriptSerializer().Serialize(StatusJson(body)["Configuration"]);
         }
     }
 
@@ -126,7 +129,7 @@ namespace Westwind.WebConnection.Tests
         public void Dispose()
         {
             Apply(Text);
-            Site.WaitFor("ShowStatusJson.wc", "admin", body => Site.ConfigurationJson() == Configuration);
+            Site.WaitFor("ShowStatusJson.wc", "admin", body => Site.ConfigurationJson(body) == Configuration);
         }
     }
 }
