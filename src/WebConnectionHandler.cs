@@ -1023,7 +1023,7 @@ tr {{ border-bottom: 1px solid silver; }}
             {
                 Response.Headers.Remove("Content-Disposition");
                 LogMessage("Transmit File Failure: " + ex.Message);
-                ErrorResponse("File Not Found", "We were unable to send the requested file because the file is missing or not available.<p>", "TransmitFileFailure", 404);
+                ErrorResponse("File Not Found", "We were unable to send the requested file because the file is missing or not available.<p>", "TranmitFileFailure", 404);
                 return false;
             }
             return true;

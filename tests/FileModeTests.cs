@@ -57,7 +57,9 @@ namespace Westwind.WebConnection.Tests
 
             var response = Site.Send("file.wc?transmitfile=" + WebUtility.UrlEncode(file));
             Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
-            Assert.Contains("File Not Found", response.Content.ReadAsStringAsync().Result);
+            string notFound = response.Content.ReadAsStringAsync().Result;
+            Assert.Contains("File Not Found", notFound);
+            Assert.Contains("unable to send the requested file", notFound);
         }
 
         [Fact]

@@ -62,7 +62,8 @@ namespace Westwind.WebConnection.Tests
         {
             using (var config = new WebConfigScope())
             {
-                config.Edit("<webConnectionErrorPages>", "<webConnectionErrorPages><add key=\"Maintenance\" value=\"Back at noon.\" />");
+                config.Edit("<webConnectionErrorPages>", "<webConnectionErrorPages><add key=\"Maintenance\" value=\"Back at noon.\" />" +
+                    "<add key=\"TranmitFileFailure\" value=\"That download is gone.\" />");
                 try
                 {
                     Assert.Contains("Servers on Hold", Site.Get("HoldRequests.wc?state=on", "admin"));
@@ -75,6 +76,12 @@ namespace Westwind.WebConnection.Tests
                 {
                     Site.Get("HoldRequests.wc?state=off", "admin");
                 }
+
+                var response = Site.Send("page.wc?transmitfile=/no/such/file");
+                Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+                string notFound = response.Content.ReadAsStringAsync().Result;
+                Assert.Contains("File Not Found", notFound);
+                Assert.Contains("That download is gone.", notFound);
             }
         }
     }
