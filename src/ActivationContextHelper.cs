@@ -84,7 +84,7 @@ namespace Westwind.WebConnection
 		{
 			lock(this)
 			{
-				if(m_hActCtx.ToInt32()!=0)
+				if(m_hActCtx.ToInt64()!=0)
 					ReleaseActCtx(this.m_hActCtx);
 				m_hActCtx = IntPtr.Zero;
 			}
@@ -126,10 +126,10 @@ namespace Westwind.WebConnection
 			IntPtr hActCtx = CreateActCtx(ref actctx);
 			// CreateActCtx signals failure with INVALID_HANDLE_VALUE (-1), not zero. The last
 			// error must be read straight after the call.
-			if(-1 == hActCtx.ToInt32())
+			if(-1 == hActCtx.ToInt64())
 				dwError = (uint) Marshal.GetLastWin32Error();
 
-			return (-1 == hActCtx.ToInt32()) ? false : true;
+			return (-1 == hActCtx.ToInt64()) ? false : true;
 		}
 		public bool CreateContext(string manifestPath, string rootFolder, out uint dwError)
 		{
@@ -156,7 +156,7 @@ namespace Westwind.WebConnection
 			{
 				// A second create while a handle is held is refused, so the held handle is not
 				// overwritten.
-				if(m_hActCtx.ToInt32()!=0)
+				if(m_hActCtx.ToInt64()!=0)
 				{
 					// reactivating an existing Context is not a good idea.
 					dwError = (uint) ERROR_ALREADY_INITIALIZED;
@@ -165,7 +165,7 @@ namespace Westwind.WebConnection
 				else
 				{
 					m_hActCtx = CreateActCtx(ref actctx);
-					if(-1 == m_hActCtx.ToInt32())
+					if(-1 == m_hActCtx.ToInt64())
 					{
 						dwError = (uint) Marshal.GetLastWin32Error();
 						// The -1 failure value is reset to zero so Clear and ActivateContext never
@@ -190,7 +190,7 @@ namespace Westwind.WebConnection
 			lock(this)
 			{
 				// in case we haven't been initialized
-				if(m_hActCtx.ToInt32()==0)
+				if(m_hActCtx.ToInt64()==0)
 				{
 					dwError = ERROR_INVALID_HANDLE;
 				}
@@ -215,7 +215,7 @@ namespace Westwind.WebConnection
 				// An existing context is reused, and the manifest is loaded only when none is
 				// held. Monitor locks are re-entrant, so the nested locks in CreateContext and
 				// ActivateContext do not block.
-				if(m_hActCtx.ToInt32()!=0 || CreateContext(manifestPath, rootFolder, out dwError))
+				if(m_hActCtx.ToInt64()!=0 || CreateContext(manifestPath, rootFolder, out dwError))
 				{
 					cookie = ActivateContext(out dwError);
 				}
@@ -231,7 +231,7 @@ namespace Westwind.WebConnection
 			lock(this)
 			{
 				// A zero cookie means nothing was activated, so there is nothing to deactivate.
-				if(m_hActCtx.ToInt32()==0 || IntPtr.Zero==cookie)
+				if(m_hActCtx.ToInt64()==0 || IntPtr.Zero==cookie)
 				{
 					dwError = ERROR_INVALID_HANDLE;
 					bSuccess = false;
@@ -252,7 +252,7 @@ namespace Westwind.WebConnection
 			
 			lock(this)
 			{
-				if(m_hActCtx.ToInt32()==0)
+				if(m_hActCtx.ToInt64()==0)
 				{
 					dwError = ERROR_INVALID_HANDLE;
 					bSuccess = false;

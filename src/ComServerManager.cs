@@ -108,7 +108,8 @@ namespace Westwind.WebConnection
 				if (instance == null)
 					return false;
         
-				this.Servers.Add(i,instance);     
+				lock (SyncLock)
+					this.Servers.Add(i,instance);     
 			}
 
 			// *** give com server a chance to wind up
@@ -181,11 +182,10 @@ namespace Westwind.WebConnection
 			int x;
 			for (x = startPos; x < ServerCount; x++) {
 				// Keys are assumed to be 0 to ServerCount-1, as LoadServers adds them.
-				var server = Servers[x];
-
-				// SyncLock is static, so the Active/Busy check and BeginRequest run under one lock
-				// shared by every manager and request thread.
+				// SyncLock is static, so the lookup, the Active/Busy check and BeginRequest run under
+				// one lock shared by every manager, request thread and Load/UnloadServers.
 				lock (SyncLock) {
+					Servers.TryGetValue(x, out var server);
 					if (server != null && server.Active && !server.Busy) {
 						server.BeginRequest(handler);
 						LastServerId = x;
@@ -233,19 +233,22 @@ namespace Westwind.WebConnection
 		/// </summary>
 		public bool UnloadServers()
 		{
-			foreach (var instance in this.Servers)
+			lock (SyncLock)
 			{
-				// One failing unload must not stop the rest from being unloaded.
-				try
+				foreach (var instance in this.Servers)
 				{
-					UnloadServer(instance.Key);
+					// One failing unload must not stop the rest from being unloaded.
+					try
+					{
+						UnloadServer(instance.Key);
+					}
+					catch
+					{
+					}
 				}
-				catch
-				{
-				}
-			}
 
-			Servers.Clear();
+				Servers.Clear();
+			}
 			return true;
 		}
 

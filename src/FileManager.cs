@@ -133,6 +133,7 @@ namespace Westwind.WebConnection
                 {
                     if (process.MainModule.FileName.ToLower() == ExeLower)
                         ActualServerCount++;
+                    process.Dispose();
                 }
 
                 // Only tops up missing instances, never kills extras; for example 4 expected and 1
@@ -142,7 +143,7 @@ namespace Westwind.WebConnection
                     int cnt = serverCount - ActualServerCount;  
                     for (int i = 0; i < cnt; i++)
                     {
-                        StartServer(App.Configuration.ExeFileAdjusted);
+                        StartServer(App.Configuration.ExeFileAdjusted)?.Dispose();
                         serversStarted++;
                     }
                 }

@@ -46,7 +46,7 @@ namespace Westwind.WebConnection
                 return;
 
             // For example, "/docs/index.html" becomes "/docs/index.html.livereload".
-            var newPath = app.Context.Request.Path.Replace(extension, extension + ".livereload");
+            var newPath = path + ".livereload";
             app.Context.RewritePath(newPath);
         }
 

@@ -312,6 +312,7 @@ tr {{ border-bottom: 1px solid silver; }}
                             }
 
                             Context.ApplicationInstance.Disposed += OnShutDown;
+                            _isFirstHit = false;
                         }
                     }
                 }
@@ -554,12 +555,14 @@ tr {{ border-bottom: 1px solid silver; }}
                 FileManager manager = new FileManager(this);
                 manager.KillServers();
                 App.Configuration.MessagingMechanism = MessagingMechanisms.Com;
+                ShowStatus(null, 12000);
             }
             else if (maint == "setfilemode" || maint == "setfilemechanism")
             {
                 if (ComProcessor.ServerManager != null)
                     ComProcessor.ServerManager.UnloadServers();
                 App.Configuration.MessagingMechanism = MessagingMechanisms.File;
+                ShowStatus(null, 12000);
             }
             else if (maint == "setinstancecount")
             {
@@ -711,7 +714,8 @@ tr {{ border-bottom: 1px solid silver; }}
                 var server = serverItem.Value;
 
                 int id = server.ServerId;
-                ComProcessor.ServerManager.Servers[id - 1] = null;
+                lock (ComServerManager.SyncLock)
+                    ComProcessor.ServerManager.Servers[id - 1] = null;
                 if (server.UnloadServer())
                     ShowStatus("Server unloaded.", 12000);
                 else
@@ -941,6 +945,8 @@ tr {{ border-bottom: 1px solid silver; }}
             {
                 ErrorResponse("Unable to save Update Exe file",
                     "The save operation  failed: " + ex.Message, "Exception", 500);
+                Response.End();
+                return;
             }
 
             if (File.Exists(exePath))
@@ -952,7 +958,7 @@ tr {{ border-bottom: 1px solid silver; }}
             else
                 ErrorResponse("Exe File Upload failed", "<b>File Uploaded:</b><br/>" +
                     App.Configuration.UpdateFileAdjusted +
-                    " (" + new System.IO.FileInfo(App.Configuration.UpdateFileAdjusted).Length.ToString("n0") +
+                    " (" + exeFile.ContentLength.ToString("n0") +
                     " bytes)", null, 500);            
 
             Response.End();
@@ -986,6 +992,8 @@ tr {{ border-bottom: 1px solid silver; }}
             {
                 ErrorResponse("Unable to save uploaded .zip file.",
                     "The save operation  failed: " + ex.Message, "Exception", 500);
+                Response.End();
+                return;
             }
 
             if (File.Exists(tempPath + file))
@@ -1140,7 +1148,7 @@ tr {{ border-bottom: 1px solid silver; }}
                             contentType = value;
                         if (header.Equals("content-encoding", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            if (value == "gzip" || value == "deflate" || value == "brotly")
+                            if (value == "gzip" || value == "deflate" || value == "br")
                                 isCompressed = true;
                         }
 

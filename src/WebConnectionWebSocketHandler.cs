@@ -45,8 +45,9 @@ namespace Westwind.WebConnection
                 UserId = userId,
                 SiteBaseUrl = GetSiteBaseUrl(context)
             };
-            ActiveSockets.Add(handler.Id, handler);
             context.AcceptWebSocketRequest(handler);
+            lock (ActiveSockets)
+                ActiveSockets.Add(handler.Id, handler);
         }
 
         private static string GetSiteBaseUrl(HttpContext context)
@@ -56,6 +57,7 @@ namespace Westwind.WebConnection
 
             // override path in case of rewritten url
             builder.Path = context.Request.Path;
+            builder.Query = "";
             string baseUrl = builder.Uri.ToString();
 
             // strip off the handler path
@@ -111,7 +113,9 @@ namespace Westwind.WebConnection
             string messageJson = message.ToJson();
 
             // make a copy and use that to send messages to avoid collections unable to long during send
-            var activeSockets = ActiveSockets.ToList();
+            List<KeyValuePair<string, WebConnectionWebSocketHandler>> activeSockets;
+            lock (ActiveSockets)
+                activeSockets = ActiveSockets.ToList();
             
             foreach (var socketKey in activeSockets)
             {
@@ -126,7 +130,7 @@ namespace Westwind.WebConnection
 
                         if (recipient.type == RecipientsTypes.group)
                         {
-                            if (!message.recipients.Any(r => socket.GroupId == r.value))
+                            if (socket.GroupId != recipient.value)
                                 continue;
 
                             found = true;
@@ -134,7 +138,7 @@ namespace Westwind.WebConnection
                         }
                         else if (recipient.type == RecipientsTypes.user)
                         {
-                            if (message.recipients.Any(r => socket.UserId == r.value))
+                            if (socket.UserId == recipient.value)
                             {
                                 found = true;
                                 break;
@@ -166,8 +170,9 @@ namespace Westwind.WebConnection
         /// </summary>
         public override void OnOpen()
         {
-            if (!ActiveSockets.ContainsKey(Id))
-                ActiveSockets.Add(Id,this);
+            lock (ActiveSockets)
+                if (!ActiveSockets.ContainsKey(Id))
+                    ActiveSockets.Add(Id,this);
         }
 
 
@@ -197,9 +202,11 @@ namespace Westwind.WebConnection
             }
             
             // let the web site take care of the rest of the messages            
-            var web = new WebClient();
-            web.Headers.Add("Content-Type", "application/json");
-            web.UploadString(url, jsonMessage);
+            using (var web = new WebClient())
+            {
+                web.Headers.Add("Content-Type", "application/json");
+                web.UploadString(url, jsonMessage);
+            }
         }
 
         public override void OnClose()
@@ -207,7 +214,8 @@ namespace Westwind.WebConnection
             try
             {
                 // stop delivery to the inactive client
-                ActiveSockets.Remove(Id);
+                lock (ActiveSockets)
+                    ActiveSockets.Remove(Id);
             }
             catch { }
 

@@ -32,7 +32,7 @@ namespace Westwind.WebConnection
 		{
 			if (IntPtr.Zero != m_cookie)
 			{
-				throw new ApplicationException("~WebManifestHelper: Manifest must be explicitly deactivated!");
+				System.Diagnostics.Trace.WriteLine("~WebManifestHelper: Manifest must be explicitly deactivated!");
 			}
 		}
 		public bool DeactivateWebManifest()

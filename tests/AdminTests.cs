@@ -56,10 +56,10 @@ namespace Westwind.WebConnection.Tests
                 Assert.Contains("COM Mode</b>", Site.Get("Administration.wc", "admin"));
                 Assert.Contains("value=\"Com\"", File.ReadAllText(Site.WebConfig));
 
-                Assert.Contains("Invalid Maintenance Request", Site.Get("SetFileMode.wc", "admin"));
+                Assert.Contains("File Mode</b>", Site.Get("SetFileMode.wc", "admin"));
                 Assert.Contains("\"MessagingMechanism\":\"File\"", Site.ConfigurationJson());
 
-                Assert.Contains("Script: /SetComMode.wc", Site.Get("SetComMode.wc", "admin"));
+                Assert.Contains("COM Mode</b>", Site.Get("SetComMode.wc", "admin"));
                 Assert.Contains("\"MessagingMechanism\":\"Com\"", Site.ConfigurationJson());
             }
         }

@@ -52,6 +52,13 @@ namespace Westwind.WebConnection.Tests
                 group1.Close();
                 group2.Close();
             }
+
+            // a plain request can't be accepted, and leaves no socket behind
+            var plain = new HttpContext(new System.Web.Hosting.SimpleWorkerRequest("ws.wc", "groupid=plain", new StringWriter()));
+            Assert.ThrowsAny<Exception>(() => WebConnectionWebSocketHandler.CreateSocket(plain));
+            var active = (System.Collections.IDictionary) typeof(WebConnectionWebSocketHandler)
+                .GetField("ActiveSockets", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Assert.DoesNotContain(active.Values.Cast<WebConnectionWebSocketHandler>(), s => s.GroupId == "plain");
         }
 
         [Fact]
