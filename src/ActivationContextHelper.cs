@@ -126,10 +126,10 @@ namespace Westwind.WebConnection
 			IntPtr hActCtx = CreateActCtx(ref actctx);
 			// CreateActCtx signals failure with INVALID_HANDLE_VALUE (-1), not zero. The last
 			// error must be read straight after the call.
-			if(-1 == hActCtx.ToInt64())
+			if(INVALID_HANDLE_VALUE == hActCtx.ToInt64())
 				dwError = (uint) Marshal.GetLastWin32Error();
 
-			return (-1 == hActCtx.ToInt64()) ? false : true;
+			return INVALID_HANDLE_VALUE != hActCtx.ToInt64();
 		}
 		public bool CreateContext(string manifestPath, string rootFolder, out uint dwError)
 		{
@@ -159,13 +159,13 @@ namespace Westwind.WebConnection
 				if(m_hActCtx.ToInt64()!=0)
 				{
 					// reactivating an existing Context is not a good idea.
-					dwError = (uint) ERROR_ALREADY_INITIALIZED;
+					dwError = ERROR_ALREADY_INITIALIZED;
 					bSuccess = false;
 				}
 				else
 				{
 					m_hActCtx = CreateActCtx(ref actctx);
-					if(-1 == m_hActCtx.ToInt64())
+					if(INVALID_HANDLE_VALUE == m_hActCtx.ToInt64())
 					{
 						dwError = (uint) Marshal.GetLastWin32Error();
 						// The -1 failure value is reset to zero so Clear and ActivateContext never
