@@ -136,7 +136,6 @@ namespace Westwind.WebConnection
 			if (!comInstance.Run() )
 			{
 				this.ErrorMessage = comInstance.ErrorMessage;
-				comInstance = null;
 				return null;
 			}  
 

@@ -1369,7 +1369,6 @@ tr {{ border-bottom: 1px solid silver; }}
 
         public void ShowStatus(string message = null, int timeout = 12000)
         {
-            string AspPage = Request.Path;
             StringBuilder sb = new StringBuilder();
 
             sb.AppendLine("<div style='margin-top: -10px; margin-bottom: 20px;color: #888'><small>" + App.WebConnectionVersion + " &bull; .NET " + WindowsUtils.GetDotnetVersion() + "</small>");
@@ -1775,14 +1774,11 @@ tr {{ border-bottom: 1px solid silver; }}
         /// <param name="output"></param>
         private void ShowServerList(StringBuilder output, bool noPerf = false)
         {
-            string AspPage = Request.Path;
 
             output.AppendLine("<div style='margin: 0 0 30px;'>");
             output.AppendLine(
                 "<table id='serverlisttable' class='table table-striped table-dark-headers table-bordered' style='width:100%;margin-bottom: 5px;'>");
 
-            PerformanceCounterCategory pcCategory = new PerformanceCounterCategory("Process");
-            PerformanceCounter cpuPerformanceCounter = null;
 
             if (App.Configuration.MessagingMechanism == MessagingMechanisms.Com)
             {
@@ -1799,11 +1795,7 @@ tr {{ border-bottom: 1px solid silver; }}
                 if (ComProcessor.ServerManager != null)
                 {
                     {
-                        bool alt = false;
-                        int ctr = 0;
-
                         var serverList = ComProcessor.ServerManager?.GetServerListSafe();
-                        List<ComServerInstance> listItems = ComProcessor.ServerManager.GetServerListSafe();
 
                         if (!noPerf)
                         {
@@ -1896,8 +1888,6 @@ tr {{ border-bottom: 1px solid silver; }}
                                 
                                 output.AppendLine($"<td align='center'><a href='shutdowninstance.wc?pid={serverInfo.ProcessId}' title='Kill Server Instance&#10;Process Id: {serverInfo.ProcessId}'>" +
                                                   $"<i class='fas fa-times-circle text-error'></i></a></td>");
-                                alt = !alt;
-                                ctr++;
                             }
                         }
                     }
@@ -1919,7 +1909,6 @@ tr {{ border-bottom: 1px solid silver; }}
 
                 string procName = Path.GetFileNameWithoutExtension(App.Configuration.ExeFileAdjusted);
                 Process[] procs = Process.GetProcessesByName(procName);
-                bool alt = false;
                 int ctr = 0;
 
                 if (procs.Length < 1)
@@ -1949,7 +1938,6 @@ tr {{ border-bottom: 1px solid silver; }}
                     }
                     output.AppendLine("<td>" + proc.Id + "</td>");
                     output.AppendLine("</tr>");
-                    alt = !alt;
                 }
                 output.AppendLine("</table>");
             }

@@ -52,8 +52,8 @@ namespace Westwind.WebConnection
 
         private static string GetSiteBaseUrl(HttpContext context)
         {
-            Uri _requestUrl = context.Request.Url;
-            var builder = new UriBuilder(_requestUrl);
+            Uri requestUrl = context.Request.Url;
+            var builder = new UriBuilder(requestUrl);
 
             // override path in case of rewritten url
             builder.Path = context.Request.Path;
@@ -61,9 +61,9 @@ namespace Westwind.WebConnection
             string baseUrl = builder.Uri.ToString();
 
             // strip off the handler path
-            int _index = baseUrl.LastIndexOf("/");
-            if (_index > 0)
-                baseUrl = baseUrl.Substring(0, _index);
+            int index = baseUrl.LastIndexOf("/");
+            if (index > 0)
+                baseUrl = baseUrl.Substring(0, index);
             if (!baseUrl.EndsWith("/"))
                 baseUrl += "/";
 
