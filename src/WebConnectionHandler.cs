@@ -1774,11 +1774,9 @@ tr {{ border-bottom: 1px solid silver; }}
         /// <param name="output"></param>
         private void ShowServerList(StringBuilder output, bool noPerf = false)
         {
-
             output.AppendLine("<div style='margin: 0 0 30px;'>");
             output.AppendLine(
                 "<table id='serverlisttable' class='table table-striped table-dark-headers table-bordered' style='width:100%;margin-bottom: 5px;'>");
-
 
             if (App.Configuration.MessagingMechanism == MessagingMechanisms.Com)
             {
