@@ -304,11 +304,6 @@ tr {{ border-bottom: 1px solid silver; }}
                             {
                                 FileManager manager = new FileManager(this);
                                 manager.CheckServers(App.Configuration.ServerCount);
-                                _isFirstHit = false;
-                            }
-                            else if (App.Configuration.MessagingMechanism == MessagingMechanisms.Com)
-                            {
-                                _isFirstHit = false;
                             }
 
                             Context.ApplicationInstance.Disposed += OnShutDown;
